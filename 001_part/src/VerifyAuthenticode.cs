@@ -96,26 +96,27 @@ internal static class VerifyAuthenticode {
       // Passing true checks the signature alone, not chain trust, which is why the output reports
       // publisher trust as not asserted.
       cms.CheckSignature(true);
-      X509Certificate2 certificateObject = cms.SignerInfos[0].Certificate;
-      if (certificateObject == null || Hash(certificateObject.RawData) != args[1] || DateTime.UtcNow < certificateObject.NotBefore.ToUniversalTime() || DateTime.UtcNow >= certificateObject.NotAfter.ToUniversalTime()) { throw new InvalidDataException(); }
+      X509Certificate2 certificate = cms.SignerInfos[0].Certificate;
+      if (certificate == null || Hash(certificate.RawData) != args[1] || DateTime.UtcNow < certificate.NotBefore.ToUniversalTime() || DateTime.UtcNow >= certificate.NotAfter.ToUniversalTime()) { throw new InvalidDataException(); }
       bool hasCodeSigning = false;
-      foreach (X509Extension extension in certificateObject.Extensions) {
+      foreach (X509Extension extension in certificate.Extensions) {
         X509EnhancedKeyUsageExtension usage = extension as X509EnhancedKeyUsageExtension;
         // A certificate with no enhanced key usage extension never sets the flag and is rejected.
-        if (usage != null) { foreach (System.Security.Cryptography.Oid oid in usage.EnhancedKeyUsages) { if (oid.Value == "1.3.6.1.5.5.7.3.3") { hasCodeSigning = true; } } }
+        if (usage != null) { foreach (Oid oid in usage.EnhancedKeyUsages) { if (oid.Value == "1.3.6.1.5.5.7.3.3") { hasCodeSigning = true; } } }
       }
       if (!hasCodeSigning) { throw new InvalidDataException(); }
       byte[] spc = cms.ContentInfo.Content; Der root = Read(spc, 0);
       if (root.Tag != 0x30 || root.End != spc.Length) { throw new InvalidDataException(); }
       // The root must hold exactly two children: the first is skipped through data.End, and the
       // second must be a SEQUENCE ending where the root ends.
-      Der data = Read(spc, root.Start); Der second = Read(spc, data.End);
-      if (second.Tag != 0x30 || second.End != root.End) { throw new InvalidDataException(); }
-      // The first child of second must be a SEQUENCE starting with an OID equal to the byte array
-      // below. The element after it must be a 32-byte OCTET STRING closing second exactly.
-      Der digestInfo = Read(spc, second.Start); Der algorithm = Read(spc, digestInfo.Start); Der digest = Read(spc, digestInfo.End);
+      Der data = Read(spc, root.Start); Der messageDigest = Read(spc, data.End);
+      if (messageDigest.Tag != 0x30 || messageDigest.End != root.End) { throw new InvalidDataException(); }
+      // The first child of messageDigest must be a SEQUENCE starting with an OID equal to the
+      // byte array below. The element after it must be a 32-byte OCTET STRING closing
+      // messageDigest exactly.
+      Der digestAlgorithm = Read(spc, messageDigest.Start); Der algorithm = Read(spc, digestAlgorithm.Start); Der digest = Read(spc, digestAlgorithm.End);
       byte[] sha256 = new byte[] { 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01 };
-      if (digestInfo.Tag != 0x30 || algorithm.Tag != 0x06 || algorithm.Length != sha256.Length || digest.Tag != 0x04 || digest.Length != 32 || digest.End != second.End) { throw new InvalidDataException(); }
+      if (digestAlgorithm.Tag != 0x30 || algorithm.Tag != 0x06 || algorithm.Length != sha256.Length || digest.Tag != 0x04 || digest.Length != 32 || digest.End != messageDigest.End) { throw new InvalidDataException(); }
       for (int i = 0; i < sha256.Length; i++) { if (spc[algorithm.Start + i] != sha256[i]) { throw new InvalidDataException(); } }
       byte[] contentDigest = new byte[32]; Array.Copy(spc, digest.Start, contentDigest, 0, 32);
       if (BitConverter.ToString(contentDigest).Replace("-", "").ToLowerInvariant() != args[3]) { throw new InvalidDataException(); }
