@@ -17,7 +17,7 @@ public static class ReadHardwareUuid
         // The 4-byte field at offset 4 must equal the data length after the 8-byte header, so a
         // 1000-byte buffer needs 992 there.
         if (raw == null || raw.Length < 8 || raw.Length > 4 * 1024 * 1024
-            || (long)BitConverter.ToUInt32(raw, 4) != raw.Length - 8) throw new Exception();
+            || BitConverter.ToUInt32(raw, 4) != raw.Length - 8) throw new Exception();
         // Bytes 1 and 2 hold the major and minor version, and anything below 2.6 is refused.
         if (raw[1] < 2 || (raw[1] == 2 && raw[2] < 6)) throw new Exception();
         int offset = 8; string value = null; bool reachedEof = false;
@@ -58,7 +58,7 @@ public static class ReadHardwareUuid
         // With a null buffer and size zero, the call returns the size the table needs.
         uint size = GetSystemFirmwareTable(0x52534D42u, 0, null, 0);
         if (size < 8 || size > 4 * 1024 * 1024) throw new Exception();
-        byte[] raw = new byte[(int)size];
+        byte[] raw = new byte[size];
         // The second call must fill exactly that size, and the buffer is wiped whether or not
         // parsing succeeds.
         try { if (GetSystemFirmwareTable(0x52534D42u, 0, raw, size) != size) throw new Exception(); return Parse(raw); }
