@@ -9,7 +9,7 @@ public class InstallerPrivacyLeaseTests
     {
         string root = Directory.CreateTempSubdirectory().FullName;
         string data = Path.Combine(root, "data \"quoted\""), config = Path.Combine(root, "config \\ slash");
-        var first = Tool.Start("003_part", "InstallerPrivacyLease", new[] { "--hold" }, ("XDG_DATA_HOME", data), ("XDG_CONFIG_HOME", config));
+        var first = Tool.Start("InstallerPrivacyLease", new[] { "--hold" }, ("XDG_DATA_HOME", data), ("XDG_CONFIG_HOME", config));
         using (JsonDocument line = JsonDocument.Parse(first.StandardOutput.ReadLine()))
         {
             Assert.Equal("held", line.RootElement.GetProperty("status").GetString());
@@ -17,10 +17,10 @@ public class InstallerPrivacyLeaseTests
             Assert.Equal(data, Path.GetDirectoryName(line.RootElement.GetProperty("backupRoot").GetString()));
             Assert.Equal(config, Path.GetDirectoryName(line.RootElement.GetProperty("workspaceRoot").GetString()));
         }
-        var (busy, _, error) = Tool.Finish(Tool.Start("003_part", "InstallerPrivacyLease", new[] { "--hold" }));
+        var (busy, _, error) = Tool.Finish(Tool.Start("InstallerPrivacyLease", new[] { "--hold" }));
         Assert.Equal((10, "INSTALLER_PRIVACY_LEASE_BUSY\n"), (busy, error));
         Assert.Equal(0, Tool.Finish(first).Code);
-        Assert.Equal(0, Tool.Finish(Tool.Start("003_part", "InstallerPrivacyLease", new[] { "--hold" })).Code);
+        Assert.Equal(0, Tool.Finish(Tool.Start("InstallerPrivacyLease", new[] { "--hold" })).Code);
     }
 
     [Theory]
@@ -28,7 +28,7 @@ public class InstallerPrivacyLeaseTests
     [InlineData("--hold", 11, "INSTALLER_PRIVACY_LEASE_UNAVAILABLE\n")]
     public void RefusesWithItsMarker(string argument, int code, string marker)
     {
-        var (exit, output, error) = Tool.Finish(Tool.Start("003_part", "InstallerPrivacyLease", new[] { argument }, ("HOME", ""), ("XDG_DATA_HOME", ""), ("XDG_CONFIG_HOME", "")));
+        var (exit, output, error) = Tool.Finish(Tool.Start("InstallerPrivacyLease", new[] { argument }, ("HOME", ""), ("XDG_DATA_HOME", ""), ("XDG_CONFIG_HOME", "")));
         Assert.Equal((code, "", marker), (exit, output, error));
     }
 }

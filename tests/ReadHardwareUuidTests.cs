@@ -29,14 +29,14 @@ public class ReadHardwareUuidTests
     [Fact]
     public void PrintsTheUuid()
     {
-        var (code, output, _) = Tool.Finish(Tool.Start("002_part", "ReadHardwareUuid", new[] { "--uuid" }, ("SMBIOS_TABLES_DIR", Tables())));
+        var (code, output, _) = Tool.Finish(Tool.Start("ReadHardwareUuid", new[] { "--uuid" }, ("SMBIOS_TABLES_DIR", Tables())));
         Assert.Equal((0, "04030201-0605-0807-090A-0B0C0D0E0F10"), (code, output));
     }
 
     [Fact]
     public void ProbesTheUuid()
     {
-        var (code, output, _) = Tool.Finish(Tool.Start("002_part", "ReadHardwareUuid", new[] { "--probe" }, ("SMBIOS_TABLES_DIR", Tables())));
+        var (code, output, _) = Tool.Finish(Tool.Start("ReadHardwareUuid", new[] { "--probe" }, ("SMBIOS_TABLES_DIR", Tables())));
         Assert.Equal(0, code);
         Assert.StartsWith("HARDWARE_UUID_READABLE: PASS.", output);
     }
@@ -44,7 +44,7 @@ public class ReadHardwareUuidTests
     [Fact]
     public void FailsWithoutTables()
     {
-        var (code, _, error) = Tool.Finish(Tool.Start("002_part", "ReadHardwareUuid", new[] { "--uuid" }, ("SMBIOS_TABLES_DIR", "/nonexistent")));
+        var (code, _, error) = Tool.Finish(Tool.Start("ReadHardwareUuid", new[] { "--uuid" }, ("SMBIOS_TABLES_DIR", "/nonexistent")));
         Assert.Equal(1, code);
         Assert.StartsWith("DEVICE_FIRMWARE_UUID_UNAVAILABLE.", error);
     }

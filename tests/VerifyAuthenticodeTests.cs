@@ -52,7 +52,7 @@ public class VerifyAuthenticodeTests
     public void VerifiesASignedFile()
     {
         string[] args = Signed(true);
-        var (code, output, _) = Tool.Finish(Tool.Start("001_part", "VerifyAuthenticode", args));
+        var (code, output, _) = Tool.Finish(Tool.Start("VerifyAuthenticode", args));
         Assert.Equal(0, code);
         Assert.Equal("{\"cryptographicSignatureValid\":true,\"certificateSHA256\":\"" + args[1] + "\",\"windowsPublisherTrust\":\"NOT_ASSERTED\"}\n", output);
     }
@@ -71,7 +71,7 @@ public class VerifyAuthenticodeTests
         if (fault == "file") args[2] = other;
         if (fault == "content") args[3] = other;
         if (fault == "relative") args[0] = Path.GetRelativePath(Environment.CurrentDirectory, args[0]);
-        var (code, output, error) = Tool.Finish(Tool.Start("001_part", "VerifyAuthenticode", args));
+        var (code, output, error) = Tool.Finish(Tool.Start("VerifyAuthenticode", args));
         Assert.Equal((1, "", "AUTHENTICODE_VERIFICATION_FAILED\n"), (code, output, error));
     }
 }
